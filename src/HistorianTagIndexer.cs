@@ -15,8 +15,8 @@ namespace TagIndexer
    public class HistorianTagIndexer : IHistorianSearchIndexer, IDisposable
    {
       /// <summary>
-      /// Shared by every instance; each constructor overwrites it after the new connector has
-      /// already been handed the previous value.
+      /// The cookie of the "TagIndexer" log flag, shared by every instance; each constructor
+      /// registers it before handing it to the new connector.
       /// </summary>
       private static int loggerCookie;
       private bool disposed;
@@ -28,10 +28,8 @@ namespace TagIndexer
       /// </summary>
       public HistorianTagIndexer()
       {
-         // The connector receives the cookie before it is registered below, so the first instance
-         // passes the default zero.
-         this.mdsConnector = new MDSConnector(HistorianTagIndexer.loggerCookie);
          HistorianTagIndexer.loggerCookie = Logger.LogRegisterCustomFlag("TagIndexer");
+         this.mdsConnector = new MDSConnector(HistorianTagIndexer.loggerCookie);
       }
 
       /// <summary>

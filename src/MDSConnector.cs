@@ -24,10 +24,11 @@ namespace TagIndexer
         private StringCollection tagnameCollection;
         private ulong tagTransactionVersion;
         /// <summary>
-        /// The cookie argument is not stored; logging uses the static field.
+        /// Stores the cookie in the static field that logging uses, then connects.
         /// </summary>
         public MDSConnector(int loggerCookie)
         {
+            MDSConnector.loggerCookie = loggerCookie;
             HistorianAccessError error;
             // Connection failures here are not thrown. They leave the proxy or session null, which
             // later calls check for.
