@@ -248,7 +248,7 @@ namespace TagIndexer
 
                 // A checkpoint ahead of the server, for example after a restore, is pulled back to
                 // the active version.
-                if (this.tagDocumentMarker.InsertedTransactionVersion > activeVersion)
+                if (this.tagDocumentMarker.InsertedTransactionVersion > activeVersion + 1)
                 {
                     this.tagDocumentMarker.InsertedTransactionVersion = activeVersion;
                 }
