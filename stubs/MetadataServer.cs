@@ -126,16 +126,6 @@ namespace ArchestrA
             return hash;
         }
 
-        /// <summary>
-        /// Returns the names of a version table at fromVersion or later, in version order.
-        /// </summary>
-        internal static StringCollection Names(Dictionary<string, ulong> versions, ulong fromVersion)
-        {
-            var names = new StringCollection();
-            names.AddRange(versions.Where(p => p.Value >= fromVersion).OrderBy(p => p.Value).Select(p => p.Key).ToArray());
-            return names;
-        }
-
         private static string Describe(HistorianTag tag)
         {
             return $"{tag.TagName}\n{tag.TagDescription}\n{tag.EngineeringUnit}\n{tag.TagDataType}\n{tag.AnalogSummaryTag}\n{tag.StateSummaryTag}\n";
@@ -311,33 +301,13 @@ namespace ArchestrA
         /// <summary>Returns the names of the active tags inserted at fromVersion or later, and the current version.</summary>
         public bool GetActiveTagnamesInserted(string sessionId, string account, string nameSpace, string password, ulong fromVersion, ref ulong toVersion, ref StringCollection names, ref HistorianAccessError error)
         {
-            lock (MetadataServer.Sync)
-            {
-                if (!this.ConfirmSession(sessionId, out error))
-                {
-                    return false;
-                }
-
-                names = MetadataServer.Names(MetadataServer.Inserted, fromVersion);
-                toVersion = MetadataServer.Version;
-                return true;
-            }
+            return this.GetNames(sessionId, MetadataServer.Inserted, fromVersion, ref toVersion, ref names, ref error);
         }
 
         /// <summary>Returns the names deleted at fromVersion or later that are not active again, and the current version.</summary>
         public bool GetActiveTagnamesDeleted(string sessionId, string account, string nameSpace, string password, ulong fromVersion, ref ulong toVersion, ref StringCollection names, ref HistorianAccessError error)
         {
-            lock (MetadataServer.Sync)
-            {
-                if (!this.ConfirmSession(sessionId, out error))
-                {
-                    return false;
-                }
-
-                names = MetadataServer.Names(MetadataServer.Deleted, fromVersion);
-                toVersion = MetadataServer.Version;
-                return true;
-            }
+            return this.GetNames(sessionId, MetadataServer.Deleted, fromVersion, ref toVersion, ref names, ref error);
         }
 
         /// <summary>Returns the active tags of those names, in the order given; unknown names are skipped.</summary>
@@ -359,6 +329,26 @@ namespace ArchestrA
         {
             error = new HistorianAccessError(HistorianAccessError.ErrorTypeValue.Network, HistorianAccessError.ErrorValue.PublishedServerNotAvailable);
             return false;
+        }
+
+        /// <summary>
+        /// Returns the names of a version table at fromVersion or later, in version order, and the
+        /// current version.
+        /// </summary>
+        private bool GetNames(string sessionId, Dictionary<string, ulong> versions, ulong fromVersion, ref ulong toVersion, ref StringCollection names, ref HistorianAccessError error)
+        {
+            lock (MetadataServer.Sync)
+            {
+                if (!this.ConfirmSession(sessionId, out error))
+                {
+                    return false;
+                }
+
+                names = new StringCollection();
+                names.AddRange(versions.Where(p => p.Value >= fromVersion).OrderBy(p => p.Value).Select(p => p.Key).ToArray());
+                toVersion = MetadataServer.Version;
+                return true;
+            }
         }
 
         private bool Changed(string change)
