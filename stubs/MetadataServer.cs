@@ -65,7 +65,6 @@ namespace ArchestrA
                 }
 
                 var fields = lines[i].Split(',');
-
                 if (fields.Length != 5 || fields[0].Length == 0 || !Enum.TryParse(fields[3], out HistorianDataType type) || !new[] { string.Empty, "AnalogSummary", "StateSummary" }.Contains(fields[4]))
                 {
                     throw new FormatException($"{path}, line {i + 1}: not a tag of the form {MetadataServer.Header}");
