@@ -210,7 +210,7 @@ namespace TagIndexer
          strError = string.Empty;
          HistorianAccessError error;
          // Only an unavailable server triggers a reconnect, with a new connector and one more
-         // attempt. Other errors are reported as success.
+         // attempt. Other errors are reported as a failure.
          if (!this.mdsConnector.StartDocumentQuery(documentMarker, out error))
          {
             if (error.ErrorCode == HistorianAccessError.ErrorValue.PublishedServerNotAvailable)
@@ -222,6 +222,11 @@ namespace TagIndexer
                   strError = error.ErrorDescription;
                   return false;
                }
+            }
+            else
+            {
+               strError = error.ErrorDescription;
+               return false;
             }
          }
 

@@ -288,9 +288,13 @@ namespace TagIndexer
             this.tagTransactionVersion = this.tagDocumentMarker.InsertedTransactionVersion;
             if (this.isTagInserted)
             {
-                // If this lookup fails the collection is null, and the log line below and later
-                // paging dereference it.
+                // If this lookup fails the collection is null, and the start fails with its error.
                 this.GetInsertedTags(out error, out this.tagnameCollection);
+                if (this.tagnameCollection == null)
+                {
+                    return false;
+                }
+
                 Logger.LogCustom(loggerCookie, $"Begin StartDocumentQuery All tags Count = {this.tagnameCollection.Count}");
             }
 
