@@ -141,7 +141,7 @@ namespace TagIndexer
                         }
                         else
                         {
-                            collection = this.tagnameCollection;
+                            collection.AddRange(this.tagnameCollection.Cast<string>().ToArray());
                         }
 
                         if (!this.GetInsertedTags(collection, ref documents, out error))
