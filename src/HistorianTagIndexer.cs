@@ -262,7 +262,7 @@ namespace TagIndexer
             if (disposing)
             {
                // Dispose managed resources.
-               this.mdsConnector.UnSubscribeToRuntimeChanges();
+               this.mdsConnector.Dispose();
                // Logged at error level so that the unsubscribe is always visible in the log.
                Logger.LogError("Unsubscribing to this.mdsConnector");
             }

@@ -35,12 +35,12 @@ namespace TagIndexer
             this.InitializeProxy(out error);
         }
         /// <summary>
-        /// Runs the managed dispose path from the finalizer, so proxy calls can happen on the
+        /// Runs the dispose path for unmanaged resources only, so no proxy call happens on the
         /// finalizer thread.
         /// </summary>
         ~MDSConnector()
         {
-            this.Dispose(true);
+            this.Dispose(false);
         }
         public void EndDocumentQuery()
         {
