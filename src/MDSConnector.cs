@@ -162,6 +162,12 @@ namespace TagIndexer
 
         public List<object> GetTagsToDelete(out HistorianAccessError error)
         {
+            if (this.metadataServerProxy == null || this.sessionId == null)
+            {
+                error = new HistorianAccessError(HistorianAccessError.ErrorTypeValue.Network, HistorianAccessError.ErrorValue.PublishedServerNotAvailable);
+                return null;
+            }
+
             StringCollection activeTagnames;
             // The full active name list is fetched from the current transaction version. Each name
             // becomes a delete action.

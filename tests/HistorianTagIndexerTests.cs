@@ -126,6 +126,8 @@ namespace TagIndexer.Tests
             Assert.Equal(new[] { "Delete A", "Delete B" }, documents.Cast<IndexAction>().Select(a => $"{a.ActionType} {a.Document["id"]}"));
             MetadataServer.Available = false;
             Assert.False(indexer.GetDocumentsToDelete(out _, out var error));
+            Assert.False(Query(indexer, out _));
+            Assert.False(indexer.GetDocumentsToDelete(out _, out error));
             Assert.Equal(new HistorianAccessError(HistorianAccessError.ErrorTypeValue.Network, HistorianAccessError.ErrorValue.PublishedServerNotAvailable).ErrorDescription, error);
         }
 
