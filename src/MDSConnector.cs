@@ -447,17 +447,17 @@ namespace TagIndexer
 
         /// <summary>
         /// Returns null names on failure. On success it advances the insert checkpoint to the
-        /// returned hash plus one.
+        /// returned version plus one.
         /// </summary>
         private void GetInsertedTags(out HistorianAccessError error, out StringCollection activeTagnames)
         {
             error = null;
             activeTagnames = null;
-            ulong runtimeCachechash = 0;
+            ulong toTransactionVersion = 0;
             if (!this.metadataServerProxy.GetActiveTagnamesInserted(
             this.sessionId.ToString(), string.Empty, string.Empty, string.Empty, 
                 this.tagTransactionVersion, 
-                ref runtimeCachechash,
+                ref toTransactionVersion,
                 ref activeTagnames, 
                 ref error))
             {
@@ -466,7 +466,7 @@ namespace TagIndexer
                 return;
             }
 
-            this.tagDocumentMarker.InsertedTransactionVersion = runtimeCachechash + 1;
+            this.tagDocumentMarker.InsertedTransactionVersion = toTransactionVersion + 1;
         }
 
         private HistorianAccessError GetDeletedTags(ref ulong toTransactionVersion, ref List<IndexAction> tags)
