@@ -469,32 +469,32 @@ namespace TagIndexer
             this.tagDocumentMarker.InsertedTransactionVersion = toTransactionVersion + 1;
         }
 
-        private HistorianAccessError GetDeletedTags(ref ulong toTransactionVersion, ref List<IndexAction> tags)
+        private HistorianAccessError GetDeletedTags(ref ulong toTransactionVersion, ref List<IndexAction> documents)
         {
             HistorianAccessError error = null;
-            StringCollection activeTagnames = null;
+            StringCollection deletedTagnames = null;
 
             // A failed call is only logged; any names it did return are still turned into deletes.
-            if (!this.metadataServerProxy.GetActiveTagnamesDeleted(this.sessionId.ToString(), string.Empty, string.Empty, string.Empty, this.tagTransactionVersion, ref toTransactionVersion, ref activeTagnames, ref error))
+            if (!this.metadataServerProxy.GetActiveTagnamesDeleted(this.sessionId.ToString(), string.Empty, string.Empty, string.Empty, this.tagTransactionVersion, ref toTransactionVersion, ref deletedTagnames, ref error))
             {
                 Logger.LogCustom(loggerCookie, $"GetTags GetActiveTagnamesDeleted Failed={error.ErrorDescription}");
             }
 
-            if (activeTagnames == null)
+            if (deletedTagnames == null)
             {
                 return error;
             }
 
-            foreach (var tag in activeTagnames)
+            foreach (var tag in deletedTagnames)
             {
                 var document = new Document();
                 document["id"] = tag;
                 document["type"] = TagDocumentType;
                 var indexAction = new IndexAction(IndexActionType.Delete, document);
-                tags.Add(indexAction);
+                documents.Add(indexAction);
             }
 
-            activeTagnames.Clear();
+            deletedTagnames.Clear();
             return error;
         }
 
