@@ -172,9 +172,7 @@ namespace TagIndexer
             // The full active name list is fetched from the current transaction version. Each name
             // becomes a delete action.
             GetInsertedTags(out error, out activeTagnames);
-#pragma warning disable IDE0019 // Use pattern matching
             if (activeTagnames == null)
-#pragma warning restore IDE0019 // Use pattern matching
             {
                 return null;
             }
