@@ -139,13 +139,13 @@ namespace TagIndexer
          }
          else
          {
-            var tempMarker = Convert.ToString(queryArgs.DocumentMarker);
-            if (!string.IsNullOrEmpty(tempMarker))
+            var markerJson = Convert.ToString(queryArgs.DocumentMarker);
+            if (!string.IsNullOrEmpty(markerJson))
             {
-               Logger.LogCustom(loggerCookie, $"QueryDocumentsToIndex DeSerialize DocumentMarker Marker {tempMarker}");
+               Logger.LogCustom(loggerCookie, $"QueryDocumentsToIndex DeSerialize DocumentMarker Marker {markerJson}");
                try
                {
-                  documentMarker = Newtonsoft.Json.JsonConvert.DeserializeObject<TagDocumentMarker>(tempMarker);
+                  documentMarker = Newtonsoft.Json.JsonConvert.DeserializeObject<TagDocumentMarker>(markerJson);
                }
                catch(Exception e)
                {
