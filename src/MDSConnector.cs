@@ -313,7 +313,7 @@ namespace TagIndexer
                 return false;
             }
 
-            Logger.LogCustom(loggerCookie, $"SubscribeToRuntimeCacheNotificationChanges Begin");
+            Logger.LogCustom(loggerCookie, "SubscribeToRuntimeCacheNotificationChanges Begin");
 
 
             if (!this.metadataServerProxy.SubscribetoRuntimeCacheChangeNotification(out error))
@@ -322,7 +322,7 @@ namespace TagIndexer
                 return false;
             }
 
-            Logger.LogCustom(loggerCookie, $"SubscribeToRuntimeCacheNotificationChanges End");
+            Logger.LogCustom(loggerCookie, "SubscribeToRuntimeCacheNotificationChanges End");
             return true;
         }
 
@@ -355,7 +355,7 @@ namespace TagIndexer
 
         public void UnSubscribeToRuntimeChanges()
         {
-            Logger.LogCustom(loggerCookie, $"UnSubscribeToRuntimeChanges");
+            Logger.LogCustom(loggerCookie, "UnSubscribeToRuntimeChanges");
             if (this.metadataServerProxy != null && this.sessionId != null)
             {
                 if (!this.metadataServerProxy.ConfirmSession(this.sessionId.ToString(), out HistorianAccessError error))
